@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Zalsabex.Stasy
 {
-    interface ICompositeCollection : IEnumerable
+    interface ICompositeCollection
     {
         void AddLoaded(object entity);
     }
