@@ -202,6 +202,11 @@ namespace Zalsabex.Samples.ManufacturingExecutionSystem.Backend.DomainModel
 
             State = OrderState.Closed;
 
+            foreach (var lot in Lots.Where(it => it.Equipment != null))
+            {
+                lot.Equipment = null;
+            }
+
             var newLot = Context.CreateInstance<Lot>(() => new Lot());
             newLot.Number = DateTime.Now.Ticks.ToString();
             newLot.Equipment = null;

@@ -124,6 +124,7 @@ namespace Zalsabex.Samples.ManufacturingExecutionSystem.Backend.Tests
             Assert.True(order.Lots.Last().IsCustomerLot);
             Assert.Equal(3, _context.Lots.Count());
             AssertRefused("The order is not closed or has already been shipped.", () => order.ShipToCustomer());
+            AddOrder("O2").Dispatch(_mixer);
         }
 
         [Fact]
@@ -134,6 +135,7 @@ namespace Zalsabex.Samples.ManufacturingExecutionSystem.Backend.Tests
             var order = AddOrder("O1", 12.5);
             order.Dispatch(_mixer);
             order.Close(_mixer);
+            AddOrder("O2").Dispatch(_mixer);
 
             var context = Start();
             var customer = Assert.Single(context.Customers);
@@ -143,12 +145,14 @@ namespace Zalsabex.Samples.ManufacturingExecutionSystem.Backend.Tests
             Assert.Same(customer, loaded.Customer);
             Assert.Same(Assert.Single(context.Materials), loaded.Material);
             Assert.Equal("Flour", loaded.Material.Name);
-            Assert.Equal(new[] { "Mixer", null }, loaded.Lots.Select(it => it.Equipment?.Name));
-            Assert.Contains(loaded.Lots.First().Equipment, context.Equipments);
+            Assert.Equal(new string[] { null, null }, loaded.Lots.Select(it => it.Equipment?.Name));
+            var onMixer = context.Orders.Single(it => it.Number == "O2").Lots.Single().Equipment;
+            Assert.Equal("Mixer", onMixer.Name);
+            Assert.Contains(onMixer, context.Equipments);
             Assert.All(loaded.Lots, it => Assert.Same(loaded, it.Order));
 
             _customer.Orders.Remove(removed);
-            Assert.Equal(new[] { "O1" }, Start().Orders.Select(it => it.Number));
+            Assert.Equal(new[] { "O1", "O2" }, Start().Orders.Select(it => it.Number));
             _customer.Name = "Bake house";
             Assert.Equal("Bake house", Start().Customers.Single().Name);
             _context.Equipments.Remove(oven);
