@@ -1,11 +1,5 @@
-#region Original namespaces
 using System;
 using System.Windows;
-#endregion
-
-#region Rebound namespaces
-using environment = System.Environment;
-#endregion
 
 namespace Zalsabex.Samples.ManufacturingExecutionSystem.WpfGui
 {

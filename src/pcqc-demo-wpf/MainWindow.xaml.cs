@@ -1,16 +1,10 @@
-#region Original namespaces
 using System;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
-#endregion
-
-#region Rebound namespaces
 using Zalsabex.Samples.ManufacturingExecutionSystem.Backend.Context;
 using Zalsabex.Samples.ManufacturingExecutionSystem.Backend.Opc;
-using environment = System.Environment;
 using Zalsabex.Stasy.SyncProvider;
-#endregion
 
 namespace Zalsabex.Samples.ManufacturingExecutionSystem.WpfGui
 {
@@ -25,9 +19,9 @@ namespace Zalsabex.Samples.ManufacturingExecutionSystem.WpfGui
 
 			this.CommandBindings.Add(new CommandBinding(ApplicationCommands.Close, (sender, args) => this.Close()));
 
-            string appDataDirectory = environment.CurrentDirectory + "\\Data";
+            string appDataDirectory = Environment.CurrentDirectory + "\\Data";
             var syncProvider = new ListSyncProvider(appDataDirectory);
-            var opcDataService = new FileOpcDataService(this.Dispatcher, environment.CurrentDirectory + "\\OPC\\Variables.txt");
+            var opcDataService = new FileOpcDataService(this.Dispatcher, Environment.CurrentDirectory + "\\OPC\\Variables.txt");
             var appContext = new ApplicationContext(syncProvider, opcDataService);
             appContext.Initialize();
 
