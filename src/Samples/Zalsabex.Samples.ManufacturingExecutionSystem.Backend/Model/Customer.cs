@@ -22,7 +22,7 @@ namespace Zalsabex.Samples.ManufacturingExecutionSystem.Backend.DomainModel
 
         #endregion
 
-        #region Constructor (calls base.AddRule)
+        #region Constructor
 
         public Customer()
         {

@@ -26,7 +26,7 @@ namespace Zalsabex.Samples.ManufacturingExecutionSystem.Backend.DomainModel
         internal double _exceptionLevel = 10;
         #endregion
 
-        #region Constructor (calls base.AddRule)
+        #region Constructor
         public Equipment()
         {
             AddRule(new ValidationRule(new ValidationException("Please fill in a name."), ValidateNameRequired));

@@ -29,7 +29,7 @@ namespace Zalsabex.Samples.ManufacturingExecutionSystem.Backend.DomainModel
         readonly AggregateLink<Equipment> _equipmentAggregation;
         #endregion
 
-        #region Constructor (calls base.AddRule)
+        #region Constructor
 
         public Lot()
         {

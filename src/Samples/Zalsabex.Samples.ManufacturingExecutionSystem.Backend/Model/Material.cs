@@ -22,7 +22,7 @@ namespace Zalsabex.Samples.ManufacturingExecutionSystem.Backend.DomainModel
         [IncludeInSerialization]
         internal double _stockQuantity = 0;
         #endregion
-        #region Constructor (calls base.AddRule)
+        #region Constructor
 
         public Material()
         {

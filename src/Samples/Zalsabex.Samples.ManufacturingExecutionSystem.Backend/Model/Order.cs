@@ -33,7 +33,7 @@ namespace Zalsabex.Samples.ManufacturingExecutionSystem.Backend.DomainModel
         readonly AggregateLink<Material> _materialAggregation;
         #endregion
 
-        #region Constructor (calls base.AddRule)
+        #region Constructor
 
         public Order()
         {
