@@ -86,14 +86,12 @@ namespace Zalsabex.Samples.ManufacturingExecutionSystem.WpfGui
 
         void crudDisplay_UnhandledRuntimeException(object sender, System.UnhandledExceptionEventArgs e)
         {
-            if (e.ExceptionObject is ValidationException)
+            if (e.ExceptionObject is ValidationException ve)
             {
-                var ve = e.ExceptionObject as ValidationException;
                 MessageBox.Show(ve.Message, "The data is not valid", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
-            else if (e.ExceptionObject is Exception)
+            else if (e.ExceptionObject is Exception ex)
             {
-                var ex = e.ExceptionObject as Exception;
                 MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
             else

@@ -127,10 +127,7 @@ namespace Zalsabex.Samples.ManufacturingExecutionSystem.Backend.DomainModel
                     return 0;
                 }
 
-                var number = 0.0;
-                var success = double.TryParse(result, out number);
-                
-                if (success)
+                if (double.TryParse(result, out var number))
                 {
                     return number;
                 }

@@ -174,7 +174,7 @@ namespace Zalsabex.Samples.ManufacturingExecutionSystem.Backend.DomainModel
                 throw new ValidationException("Please specify an equipment.");
             }
 
-            if (Context.Lots.Any(it => (object)it.Equipment == (object)equipment))
+            if (Context.Lots.Any(it => it.Equipment == equipment))
             {
                 throw new ValidationException($"The equipment {equipment.Descriptor} is in use.");
             }
